@@ -14,6 +14,14 @@ namespace Carbon.Attributes
 	{
 		public static readonly Type kReferenceType = ReflectionTypeHelpers.GetType<Reference>.kType;
 
+		/// <summary>
+		/// Asserts that the database has loaded its types, as a record's OnLoad expects.
+		/// </summary>
+		public static void AssertDone(this IAttributeDatabase database, string tag)
+		{
+			Debug.fAssert(database.Types != null, $"[{tag}] The attribute database is not loaded.");
+		}
+
 		public static IEnumerable<AttributeLoadFailure> ResolveReferences(IAttributeDatabase database)
 		{
 			var failures = new ConcurrentBag<AttributeLoadFailure>();

@@ -22,6 +22,7 @@ namespace Carbon.Attributes
         /// </summary>
         private ObjectBase mObj;
         private string mMessage;
+        private Suid mID;
 
         #endregion
         
@@ -54,7 +55,40 @@ namespace Carbon.Attributes
             private set {mMessage = value;}
         }
 
+        /// <summary>
+        /// The id of the object; empty when it could not be read.
+        /// </summary>
+        public Suid ID
+        {
+            get {return mID;}
+            private set {mID = value;}
+        }
+
         #endregion
+
+        #region Constructors
+
+        public AttributeLoadFailure(Path<AttributePathSystem> path, Suid id, ObjectBase obj, string message)
+        {
+            mPath = path;
+            mID = id;
+            mObj = obj;
+            mMessage = message;
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Represents a single attribute object whose file could not be parsed.
+    /// </summary>
+    public class AttributeLoadParseErrorFailure
+        : AttributeLoadFailure
+    {
+        public AttributeLoadParseErrorFailure(Path<AttributePathSystem> path, Suid id, ObjectBase obj, string message)
+            : base(path, id, obj, message)
+        {
+        }
     }
 
     /// <summary>
@@ -85,6 +119,12 @@ namespace Carbon.Attributes
         }
 
         #endregion
+
+        public AttributeLoadTypeNotFoundFailure(Path<AttributePathSystem> path, Suid id, ObjectBase obj, string message, string typeName)
+            : base(path, id, obj, message)
+        {
+            mTypeName = typeName;
+        }
     }
 
     /// <summary>
@@ -115,6 +155,12 @@ namespace Carbon.Attributes
         }
 
         #endregion
+
+        public AttributeLoadInternalFailure(Path<AttributePathSystem> path, Suid id, ObjectBase obj, string message, Exception internalError)
+            : base(path, id, obj, message)
+        {
+            mInternalError = internalError;
+        }
     }
 
     /// <summary>
@@ -145,5 +191,11 @@ namespace Carbon.Attributes
         }
 
         #endregion
+
+        public AttributeLoadMissingReferencesFailure(Path<AttributePathSystem> path, Suid id, ObjectBase obj, string message, ICollection<Suid> referenceIDs)
+            : base(path, id, obj, message)
+        {
+            mReferenceIDs = referenceIDs;
+        }
     }
 }

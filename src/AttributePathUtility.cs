@@ -4,8 +4,31 @@ using Carbon.Core;
 
 namespace Carbon.Attributes
 {
+    public static class AttributePath
+    {
+        public static readonly Path<AttributePathSystem> Empty = new Path<AttributePathSystem>("");
+    }
+
     public static class AttributePathUtility
     {
+        /// <summary>
+        /// The folder that holds the files of a type: the type's short name.
+        /// </summary>
+        public static Path<AttributePathSystem> GetTypeRoot(Type type)
+        {
+            return new Path<AttributePathSystem>(type.Name);
+        }
+
+        /// <summary>
+        /// The first component of a path, without its separator.
+        /// </summary>
+        public static Path<AttributePathSystem> SplitTypeRoot(Path<AttributePathSystem> path)
+        {
+            foreach (var component in AttributePathSystem.Default.Split(path.Value))
+                return new Path<AttributePathSystem>(component.TrimEnd(AttributePathSystem.kSeparator));
+            return AttributePath.Empty;
+        }
+
         public static bool IsRoot(this Carbon.Core.Path<AttributePathSystem> path)
         {
             return path == AttributePathSystem.Root;

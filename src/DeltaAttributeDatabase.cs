@@ -31,6 +31,8 @@ namespace Carbon.Attributes
         private bool mAutoDoOnLoad;
         private IDatabasePostProcessorProvider mAutoPostProcessorProvider;
 
+        public AttributeSerializer Serializer { get; } = new AttributeSerializer();
+
         #region IAttributeDatabase Members
         ///
         /// <inheritdoc />
@@ -53,12 +55,16 @@ namespace Carbon.Attributes
             if (result == null)
                 result = mAutoBaseAttributeDB.LazyLoadObject(objID, false);
 
+            // Neither the deltas nor the base hold it.
+            if (result == null)
+                return null;
+
             // The list pool is only valid between InitListPool and ClearListPool, because
             // CloneAttributeOwnedList pops from it. If the clone throws, the pool is left
             // allocated.
             InitListPool();
             // This clone keeps runtime edits off the object that is shared with the base or delta
-            // cache. A null result from both lookups reaches this call unchecked.
+            // cache.
             var result2 = CloneAttributeObject(result);
             ClearListPool();
 
@@ -445,8 +451,12 @@ namespace Carbon.Attributes
 
         public ObjectBase CloneAttributeObject(ObjectBase original) {
             var result = (ObjectBase) CloneAttributeOwnedObject(original);
+            // ObjectBase's private fields are not among the copied members.
             result.Name = original.Name;
             result.Directory = original.Directory;
+            result._ID = original.ID;
+            result.EditorDisplayName = original.EditorDisplayName;
+            result.EditorNotes = original.EditorNotes;
             return result;
         }
 
@@ -519,8 +529,7 @@ namespace Carbon.Attributes
                     }
                 } else {
                     object value = memberInfo.GetValue(original);
-                    // A null member reaches GetType in the recursive call.
-                    object clonedValue = CloneAttributeOwnedObject(value);
+                    object clonedValue = value == null ? null : CloneAttributeOwnedObject(value);
                     memberInfo.SetValue(result, clonedValue);
                 }
             }

@@ -19,7 +19,7 @@ namespace Carbon.Attributes
 		static readonly ConcurrentDictionary<Type, EditableCollectionInfo> sEditableCollectionCache = new ConcurrentDictionary<Type, EditableCollectionInfo>();
 		
 		static readonly ConcurrentDictionary<Type, EditableCollectionInfo> sArrayEditableCollectionInfos = new ConcurrentDictionary<Type, EditableCollectionInfo>();
-		static readonly Type sArrayEditableCollectionInfoGenericType = typeof( ArrayEditableCollectionInfo<> );
+		static readonly Type sArrayEditableCollectionInfoGenericType = typeof( EditableArrayCollectionInfo<> );
 		static readonly Func<Type, EditableCollectionInfo> sMakeArrayEditableCollectionInfo = paramType =>
 		{
 			// Arrays get a typed wrapper built from the element type, so each element type needs
@@ -31,7 +31,7 @@ namespace Carbon.Attributes
 		
 		// list cache
 		static readonly ConcurrentDictionary<Type, EditableCollectionInfo> sListEditableCollectionInfos = new ConcurrentDictionary<Type, EditableCollectionInfo>();
-		static readonly Type sListEditableCollectionInfoGenericType = typeof( ListEditableCollectionInfo<> );
+		static readonly Type sListEditableCollectionInfoGenericType = typeof( EditableListCollectionInfo<> );
 		static readonly Func<Type, EditableCollectionInfo> sMakeListEditableCollectionInfo = paramType =>
 		{
 			// Only used for closed IList<T> types, so the single generic argument is the item
@@ -91,11 +91,31 @@ namespace Carbon.Attributes
 		public Type CollectionType { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
 		public Type ItemType { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
 		
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		protected EditableCollectionInfo(Type collectionType, Type itemType)
+		{
+			CollectionType = collectionType;
+			ItemType = itemType;
+		}
+
 		public abstract int GetCount(object owner);
 		
 		public abstract object GetItem(object owner, int index);
 		
 		public abstract void SetItem(object owner, int index, object value);
+
+		/// <summary>
+		/// Gives back a collection holding the items: the owner list refilled.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public virtual object SetAllItems(object owner, List<object> items)
+		{
+			var list = (IList)owner;
+			list.Clear();
+			foreach ( var item in items )
+				list.Add( item );
+			return list;
+		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override string ToString()

@@ -10,6 +10,8 @@ namespace Carbon.Attributes
 	/// </summary>
 	internal sealed class EditableArrayCollectionInfo<T> : EditableCollectionInfo
 	{
+		public EditableArrayCollectionInfo() : base(typeof(T[]), typeof(T)) { }
+
 		// Methods
 		public override int GetCount(Object owner)
         {
@@ -25,6 +27,14 @@ namespace Carbon.Attributes
         {
             (owner as T[])[index] = (T)value;
 		}
+
+		/// <summary>
+		/// Arrays cannot grow, so a new array is given back.
+		/// </summary>
+		public override object SetAllItems(Object owner, List<Object> items)
+		{
+			return items.ConvertAll(item => (T)item).ToArray();
+		}
 	}
 
     /// <summary>
@@ -32,6 +42,8 @@ namespace Carbon.Attributes
     /// </summary>
     internal class EditableArrayCollectionInfo : EditableCollectionInfo
     {
+        public EditableArrayCollectionInfo() : base(typeof(Array), typeof(object)) { }
+
         // Methods
         public override int GetCount(Object owner)
         {
@@ -55,6 +67,8 @@ namespace Carbon.Attributes
     /// </summary>
     internal sealed class EditableListCollectionInfo<T> : EditableCollectionInfo
     {
+        public EditableListCollectionInfo() : base(typeof(IList<T>), typeof(T)) { }
+
         // Methods
         public override int GetCount(Object owner)
         {
@@ -70,6 +84,15 @@ namespace Carbon.Attributes
         {
             (owner as IList<T>)[index] = (T)value;
         }
+
+        public override object SetAllItems(Object owner, List<Object> items)
+        {
+            var list = owner as IList<T>;
+            list.Clear();
+            foreach (var item in items)
+                list.Add((T)item);
+            return list;
+        }
     }
 
     /// <summary>
@@ -77,6 +100,8 @@ namespace Carbon.Attributes
     /// </summary>
     internal sealed class EditableListCollectionInfo : EditableCollectionInfo
     {
+        public EditableListCollectionInfo() : base(typeof(IList), typeof(object)) { }
+
         public override int GetCount(Object owner)
         {
             return (owner as IList).Count;

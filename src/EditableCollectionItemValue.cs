@@ -18,7 +18,7 @@ namespace Carbon.Attributes
         // Properties
         public override Type DeclarationType
         {
-            get { return mPathParent.GetElementType(); }
+            get { return mPathParent.CollectionInfo.ItemType; }
         }
 
         public override EditableValue PathParent
@@ -46,12 +46,12 @@ namespace Carbon.Attributes
         {
             // Fetches the collection through the parent on every access, so the item follows any
             // replacement of the collection.
-            return mPathParent.Info.GetItem(mPathParent.GetValue(), mIndex);
+            return mPathParent.CollectionInfo.GetItem(mPathParent.GetValue(), mIndex);
         }
 
         public override void SetValue(object value)
         {
-            mPathParent.Info.SetItem(mPathParent.GetValue(), mIndex, value);
+            mPathParent.CollectionInfo.SetItem(mPathParent.GetValue(), mIndex, value);
         }
 
 

@@ -61,6 +61,17 @@ namespace Carbon.Attributes
 		GetValueDelegate mGetValue = default;
 		
 		SetValueDelegate mSetValue = default;
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		EditableMemberInfo( MemberInfo memberInfo, int index )
+		{
+			var fieldInfo = (FieldInfo)memberInfo;
+			MemberInfo = memberInfo;
+			Index = index;
+			DeclarationType = fieldInfo.FieldType;
+			mGetValue = fieldInfo.GetValue;
+			mSetValue = fieldInfo.SetValue;
+		}
 		
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -17,7 +17,7 @@ namespace Carbon.Attributes
         // Properties
         public override Type DeclarationType
         {
-            get { return mMemberInfo.GetMemberType(); }
+            get { return mMemberInfo.DeclarationType; }
         }
 
         public override EditableValue PathParent

@@ -16,7 +16,7 @@ namespace Carbon.Attributes
         // Properties
         public override Type DeclarationType
         {
-            // mCachedType is never assigned here, so this stays null unless set elsewhere.
+            // The runtime type of the held value.
             get { return mCachedType; }
         }
 
@@ -28,7 +28,7 @@ namespace Carbon.Attributes
         public object Value
         {
             get { return mValue; }
-            private set { mValue = value; }
+            private set { mValue = value; mCachedType = value?.GetType(); }
         }
 
 

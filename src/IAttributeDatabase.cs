@@ -33,6 +33,9 @@ namespace Carbon.Attributes
 
         T GetObject<T>(Suid   objID) where T : ObjectBase;
         T GetObject<T>(string name)  where T : ObjectBase;
+
+        bool IsLazyType(Type type);
+        ObjectBase LazyLoadObject(Suid objID, bool store);
     }
     
     public interface IAutocompletePathContextProvider

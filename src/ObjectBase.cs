@@ -17,13 +17,13 @@ namespace Carbon.Attributes {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Equals(ObjectBase x, ObjectBase y) => ObjectBase.Equals(x, y);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        int IEqualityComparer<ObjectBase>.GetHashCode(ObjectBase obj) => (obj != null) ? obj.ID.UID ^ obj.GetType().ToString().GetHashCode() : 0;
+        int IEqualityComparer<ObjectBase>.GetHashCode(ObjectBase obj) => (obj != null) ? obj.ID.GetHashCode() ^ obj.GetType().ToString().GetHashCode() : 0;
     }
 
     public class ObjectBaseComparer : System.Collections.Generic.Comparer<ObjectBase> {
         public static readonly ObjectBaseComparer Instance = new ObjectBaseComparer();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override int Compare(ObjectBase x, ObjectBase y) => ObjectBase.Compare(x, y);
+        public override int Compare(ObjectBase x, ObjectBase y) => AttributeDatabaseHelper.sObjectBaseComparer(x, y);
     }
 
 
@@ -54,7 +54,7 @@ namespace Carbon.Attributes {
 		/// The zero Suid is the default, and the database also uses it as the fallback object for
 		/// failed lookups.
 		/// </summary>
-		Suid mID = Suid.kZeroSuid;
+		Suid mID = Suid.Empty;
 
 		/// <summary>
 		/// The serialized alias of ID. ID itself is ignored by JSON and has a private setter, so
@@ -67,6 +67,16 @@ namespace Carbon.Attributes {
 			get { return mID; }
 			set { mID = value; }
 		}
+
+		/// <summary>
+		/// The folder of the record's file below the loader's root, set when the file is loaded.
+		/// </summary>
+		[JsonIgnoreAttribute(JsonIgnore.Both)]
+		public Path<AttributePathSystem> Directory { get; set; }
+
+		public Path<AttributePathSystem> Path => Directory + Name;
+
+		public Type AttributeType => GetType();
 
 		[JsonIgnoreAttribute(JsonIgnore.Both)]
 		public Suid ID {

@@ -19,6 +19,11 @@ namespace Carbon.Attributes
 			return typeof(T);
 		}
 
+        /// <summary>
+        /// The linked object, for reading.
+        /// </summary>
+        public T ConstLoad() => this;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static implicit operator T(Reference<T> typedReference)
 		{
@@ -30,7 +35,7 @@ namespace Carbon.Attributes
 	public abstract class Reference
 	{
 		private ObjectBase mReferenceObject = null;
-		private Suid mReferenceID = Suid.kZeroSuid;
+		private Suid mReferenceID = Suid.Empty;
 		private Type mReferenceObjectType = null;
 
 		public abstract Type GetReferenceType();
@@ -59,6 +64,15 @@ namespace Carbon.Attributes
 			get { return mReferenceObject; }
 		}
         /// <summary>
+        /// Set for a reference to a lazy type; such a reference is linked on first use.
+        /// </summary>
+        [JsonIgnoreAttribute(JsonIgnore.Both)]
+        public bool IsLazy { get; internal set; }
+
+        [JsonIgnoreAttribute(JsonIgnore.Both)]
+        public bool IsLazyResolved { get; internal set; }
+
+        /// <summary>
         /// Gives ".json" alone when the target is not linked.
         /// </summary>
         public string Name => ToString();
@@ -82,7 +96,7 @@ namespace Carbon.Attributes
 			Debug.fAssert(referenceType.BaseType == typeof(Reference), "If this isn't a reference, what is this?");
 			var reference = Activator.CreateInstance(referenceType) as Reference;
 			reference.mReferenceObject = null;
-			reference.mReferenceID = Suid.kZeroSuid;
+			reference.mReferenceID = Suid.Empty;
 			reference.ReferenceObjectType = null;
 
 			return reference;

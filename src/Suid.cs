@@ -185,7 +185,7 @@ namespace Carbon.Attributes
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void ExportToJSON(Suid obj, JsonWriter writer)
         {
-            writer.Write(obj.ToString());
+            writer.Write(obj.RawData);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
