@@ -282,6 +282,9 @@ namespace Carbon.Attributes
         public ICollection<AttributeLoadFailure> LoadObjectDeltas(IAttributeDatabase baseAttributes, IEnumerable<IAttributeObjectLoader> deltaLoaders, bool doOnLoad, IEnumerable<IDatabasePostProcessor> databasePostProcessors = null)
         {
             var failures = new List<AttributeLoadFailure>();
+            // Lazy lookups and unloading go to the same base and deltas.
+            mAutoBaseAttributeDB = baseAttributes;
+            mAutoDeltaLoaders = deltaLoaders;
 
             // Types are merged first because GetAllIncludingInherited walks mTypes.
             mTypes = MergeTypes(baseAttributes, deltaLoaders);

@@ -17,6 +17,11 @@ namespace Carbon.Attributes.Tests
         public Stats Inner { get; set; }
     }
 
+    public struct Mount
+    {
+        public Stats Stats;
+    }
+
     [AttributeType]
     public class WeaponAttributes : ObjectBase
     {
@@ -28,6 +33,7 @@ namespace Carbon.Attributes.Tests
         public Collection<Reference<WeaponAttributes>> Parts { get; set; } = new Collection<Reference<WeaponAttributes>>();
         public Reference<WeaponAttributes> Upgrade { get; set; }
         public Reference<LazyAttributes> Lazy { get; set; }
+        public Mount Mount { get; set; }
 
         [JsonIgnoreAttribute(JsonIgnore.Both)]
         public string Scratch { get; set; }
