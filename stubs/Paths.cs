@@ -94,13 +94,19 @@ namespace Carbon.Core
         /// <summary>All but the last component, without a trailing separator.</summary>
         public Path<T> GetDirectory() => new Path<T>(Value.Substring(0, Math.Max(LastSeparator(), 0)));
 
-        /// <summary>Joins with one separator; an empty or null path gives the other part alone.</summary>
+        /// <summary>
+        /// Joins with one separator, in this system's form; an empty or null path gives the other
+        /// part alone.
+        /// </summary>
         public static Path<T> operator +(Path<T> path, string component)
         {
             var left = path?.Value ?? "";
-            if (left.Length == 0 || PathSystem.IsPathSeparator(left[left.Length - 1]))
-                return new Path<T>(left + component);
-            return new Path<T>(left + PathSystem.DefaultSeparator + component);
+            int end = left.Length, start = 0;
+            while (end > 0 && PathSystem.IsPathSeparator(left[end - 1]))
+                end--;
+            while (start < component.Length && PathSystem.IsPathSeparator(component[start]))
+                start++;
+            return new Path<T>(left.Length == 0 ? component : left.Substring(0, end) + PathSystem.DefaultSeparator + MakeNormal(component.Substring(start)).Value);
         }
 
         public static bool operator ==(Path<T> a, Path<T> b) => a is null ? b is null : a.Equals(b);
