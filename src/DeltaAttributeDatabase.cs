@@ -226,7 +226,8 @@ namespace Carbon.Attributes
         #region ISetUp Members
         /// <inheritdoc />
         void ISetUp.SetUp() {
-            Load();
+            foreach (var failure in Load())
+                Log.Error(this, Log.Channel.AttributeDatabase, "{0} ({1}): {2}", failure.Path, failure.ID, failure.Message);
         }
 
         /// <inheritdoc />

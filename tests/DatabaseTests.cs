@@ -143,7 +143,10 @@ namespace Carbon.Attributes.Tests
         {
             var baseDatabase = LoadBase(out _);
             mPostProcessed.Clear();
-            var delta = LoadDelta(baseDatabase, mDelta1, mDelta2);
+            DeltaAttributeDatabase delta = null;
+            var log = Records.CaptureLog(() => delta = LoadDelta(baseDatabase, mDelta1, mDelta2));
+
+            Assert.Contains("CompositePoolAttributes/All (SUID(3)): 1 reference(s) could not be resolved", log);
 
             Assert.Equal(500, delta.GetObject<WeaponAttributes>(new Suid(11)).Damage);
             Assert.Equal(7, delta.GetObject<WeaponAttributes>("NewGun").Damage);
