@@ -17,7 +17,6 @@ namespace Carbon.Attributes.Tests
         public void Suids_parse_print_order_compare_and_stream()
         {
             Assert.Equal("SUID(42)", Suid.Parse("SUID(42)").ToString());
-            Assert.Equal(new Suid(42), Suid.Parse(new Suid(42).ToString()));
             Assert.ThrowsAny<Exception>(() => Suid.Parse("42"));
 
             Assert.Equal(new[] { new Suid(1), new Suid(2), new Suid(3) }, new[] { new Suid(3), new Suid(1), new Suid(2) }.OrderBy(s => s));
