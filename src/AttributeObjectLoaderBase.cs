@@ -145,7 +145,7 @@ namespace Carbon.Attributes
 			return concurrentFailures;
 		}
 
-		static private ObjectBase LoadObjectFromAttributeFile(AttributeFile item, out AttributeLoadFailure failure)
+		static internal ObjectBase LoadObjectFromAttributeFile(AttributeFile item, out AttributeLoadFailure failure)
 		{
 			// Disposes the file's reader once parsing ends, whether it succeeded or not.
 			using (var stream = item.Contents)

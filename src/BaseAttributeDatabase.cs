@@ -78,25 +78,21 @@ namespace Carbon.Attributes
             if (attributeFile.Contents == null)
                 return null;
 
-            using (attributeFile.Contents)
+            var obj = AttributeObjectLoaderBase.LoadObjectFromAttributeFile(attributeFile, out var failure);
+            if (obj == null)
             {
-                if (!AttributeSerializer.TryDeserialize(attributeFile.Contents, out var obj, out var parseError))
-                {
-                    Log.Error(Log.Channel.AttributeDatabase, "Could not parse attribute file {0}: {1}", attributeFile.RelativePath, parseError?.Message ?? "Internal error");
-                    return null;
-                }
-
-                obj.Name = attributeFile.RelativePath.GetFileName();
-                obj.Directory = attributeFile.RelativePath.GetDirectory();
-                if (store)
-                {
-                    mObjectsBySuid[obj.ID] = obj;
-                    mObjectsByName[obj.Name] = obj;
-                }
-                AttributeDatabaseUtility.ResolveReferencesForObject(this, obj);
-                (obj as IPostProcessed)?.OnLoad(this);
-                return obj;
+                Log.Error(Log.Channel.AttributeDatabase, failure.Message);
+                return null;
             }
+
+            if (store)
+            {
+                mObjectsBySuid[obj.ID] = obj;
+                mObjectsByName[obj.Name] = obj;
+            }
+            AttributeDatabaseUtility.ResolveReferencesForObject(this, obj);
+            (obj as IPostProcessed)?.OnLoad(this);
+            return obj;
         }
 
         public IEnumerable<ObjectBase> GetAll() => GetAllStableOrder();
