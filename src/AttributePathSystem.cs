@@ -144,9 +144,10 @@ namespace Carbon.Attributes
             int rootPathOffset = 0;
             int rootPathLength = rootPath.Length;
 
-            // Require the root path to end in a separator, so that the relative path won't start with one.
+            // A root that does not end in a separator is taken as if it did, so the separator after
+            // it is skipped and the relative path won't start with one.
             if (!IsPathSeparator(rootPath[rootPathLength - 1]))
-                rootPathLength -= 1;
+                rootPathLength += 1;
 
             // Assumes path is at least as long as the adjusted root. A shorter path makes
             // Substring throw.
@@ -171,10 +172,11 @@ namespace Carbon.Attributes
             int pathLength = path.Length;
             int rootPathLength = rootPath.Length;
             
-            // Require the root path to end in a separator, so it will match the start of a path 
-            // that stops mid-component name.
-            if (!IsPathSeparator(rootPath[rootPathLength - 1]))
-                rootPathLength -= 1;
+            // The whole root is compared. A root that does not end in a separator matches only a
+            // path that continues with a separator after it, never one that goes on mid-component.
+            if (!IsPathSeparator(rootPath[rootPathLength - 1]) &&
+                ((pathLength <= rootPathLength) || !IsPathSeparator(path[rootPathLength])))
+                return false;
 
             // Without this check the fixed-length Compare would read past the end of a shorter
             // path.
@@ -417,14 +419,37 @@ namespace Carbon.Attributes
                 { }
 
             /// <summary>
-            /// Always reports an empty sequence, so IsAbsolute, IsNormal and IsValid return true
-            /// for any input.
+            /// Yields one element a step: a run of separators is a Separator, ".." a Parent, "." a
+            /// Self, any other run a Component. For "a/../b" it yields "a", "/", "..", "/", "b".
             /// </summary>
             public bool MoveNext()
             {
-                // Reset the enumerator without unboxing the struct.
-                Reset();
-                return false;
+                int length = mPath.Length;
+
+                // At the end of the path the state is reset, as SplitEnumerator does.
+                if (mIndex == length)
+                {
+                    // Reset the enumerator without unboxing the struct.
+                    Reset();
+                    return false;
+                }
+
+                // Advance over a run of separators, or over a run of anything else.
+                int startIndex = mIndex;
+                bool separator = Default.IsPathSeparator(mPath[mIndex]);
+
+                while ((mIndex < length) && (Default.IsPathSeparator(mPath[mIndex]) == separator))
+                    mIndex += 1;
+
+                mCurrentString = mPath.Substring(startIndex, mIndex - startIndex);
+
+                PathElementKind kind = separator                ? PathElementKind.Separator :
+                                       (mCurrentString == "..") ? PathElementKind.Parent :
+                                       (mCurrentString == ".")  ? PathElementKind.Self :
+                                                                  PathElementKind.Component;
+
+                mCurrent = new PathElement { Kind = kind, StartIndex = startIndex, Length = mIndex - startIndex };
+                return true;
             }
 
             public void Reset()

@@ -138,6 +138,22 @@ namespace Carbon.Attributes.Tests
             Assert.False(system.StartsWith("Pool", "PoolAttributes/"));
             Assert.Equal(new[] { "/", "a/", "b" }, system.Split("/a/b"));
 
+            var elements = new List<(PathElementKind, string)>();
+            var split = ((AttributePathSystem.SplitElementsEnumerable)system.SplitElements("a/../b")).GetEnumerator();
+            while (split.MoveNext())
+                elements.Add((split.Current.Kind, split.CurrentString));
+            Assert.Equal(new[] { (PathElementKind.Component, "a"), (PathElementKind.Separator, "/"), (PathElementKind.Parent, ".."),
+                                 (PathElementKind.Separator, "/"), (PathElementKind.Component, "b") }, elements);
+            Assert.True(system.IsNormal("a/b") && system.IsAbsolute("a/b"));
+            Assert.False(system.IsNormal("a/../b") || system.IsAbsolute("a/../b"));
+            Assert.False(system.IsNormal("./a") || system.IsAbsolute("./a"));
+
+            Assert.Equal("Bullets.txt", system.RelativeTo("PoolAttributes/Bullets.txt", "PoolAttributes/"));
+            Assert.Equal("Bullets.txt", system.RelativeTo("PoolAttributes/Bullets.txt", "PoolAttributes"));
+            Assert.True(system.StartsWith("PoolAttributes/Bullets.txt", "PoolAttributes"));
+            Assert.False(system.StartsWith("PoolAttributeX/Bullets.txt", "PoolAttributes"));
+            Assert.False(system.StartsWith("PoolAttributesOld/Bullets.txt", "PoolAttributes"));
+
             Assert.True(AttributePathSystem.Root.IsRoot());
             Assert.False(new Path<AttributePathSystem>("a").IsRoot());
             Assert.Null(AttributePathSystem.Root.ToSourcePath(new Path<HostPathSystem>("/data/")));
