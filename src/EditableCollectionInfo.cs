@@ -84,15 +84,6 @@ namespace Carbon.Attributes
         {
             (owner as IList<T>)[index] = (T)value;
         }
-
-        public override object SetAllItems(Object owner, List<Object> items)
-        {
-            var list = owner as IList<T>;
-            list.Clear();
-            foreach (var item in items)
-                list.Add((T)item);
-            return list;
-        }
     }
 
     /// <summary>
