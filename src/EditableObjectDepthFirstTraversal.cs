@@ -256,9 +256,8 @@ namespace Carbon.Attributes
                 mNoContextPreorderOp != null ? mNoContextPreorderWrapper : null,
                 mNoContextPostorderOp != null ? mNoContextPostorderWrapper : null);
 
-            // Only the postorder field is cleared here, so the preorder delegate stays referenced
-            // until the next call.
-            mNoContextPostorderOp = null;
+            // Both hooks are cleared, so the caller's delegates are not kept after the walk.
+            mNoContextPreorderOp = null;
             mNoContextPostorderOp = null;
         }
 
@@ -306,6 +305,10 @@ namespace Carbon.Attributes
                 }
             }
 
+            // Cleared for every node, so a flag that an earlier node's postorder hook left set does
+            // not prune this one.
+            mResponseExcludeChildrenOfCurrentNode = false;
+
             // Current-node fields are set before the hook so ExcludeObject and ExcludeType can
             // prune this node immediately.
             if (preorderOp != null)
@@ -344,6 +347,11 @@ namespace Carbon.Attributes
             if (shouldTraverseChildren)
             {
                 TraverseChildrenInternal(value, declaredType, containedValue, preorderOp, postorderOp);
+                // A break below this node skips its postorder hook as well.
+                if (mResponseBreakTraversal)
+                {
+                    return;
+                }
             }
 
             // The postorder hook receives the value returned by preorder, or default when there is

@@ -72,6 +72,21 @@ namespace Carbon.Attributes.Tests
                 Walk(node => { if (Equals(node.ContainedValue, 3)) mTraversal.BreakTraversal(); }));
             Assert.Equal(new object[] { mWeapon, 5, mWeapon.Stats, 3, 7, 8, mTarget, 9, mTarget }, Walk());
 
+            var post = new List<object>();
+            mTraversal.Traverse(new EditableRootValue(mWeapon), node => { if (Equals(node.ContainedValue, 3)) mTraversal.BreakTraversal(); },
+                node => post.Add(node.ContainedValue));
+            Assert.Equal(new[] { 5 }, post.OfType<int>());
+            Assert.DoesNotContain(mWeapon.Stats, post);
+            Assert.DoesNotContain(mWeapon, post);
+
+            post.Clear();
+            mTraversal.Traverse(new EditableRootValue(mWeapon), postorderOp: node =>
+            {
+                if (node.ContainedValue is int number) post.Add(number);
+                if (node.ContainedValue is Stats) mTraversal.ExcludeType(typeof(Stats));
+            });
+            Assert.Equal(new object[] { 5, 3, 7, 8, 9 }, post);
+
             mTraversal.ExcludeType(typeof(Stats));
             mTraversal.ExcludeObject(mTarget);
             Assert.Equal(new object[] { mWeapon, 5, mWeapon.Stats, 7, 8, mTarget, mTarget }, Walk());
