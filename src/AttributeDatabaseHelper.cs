@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Carbon.Core;
 using Carbon.Core.Collections;
 using Carbon.Localization;
@@ -59,6 +60,18 @@ namespace Carbon.Attributes
 
 			// Clear the scratchpad
 			sTypeCountScratchpad.Clear();
+		}
+
+		/// <summary>
+		/// Puts the object into its type's array in place of any record with the same ID, keeping
+		/// the array sorted as BuildTypeIndex leaves it.
+		/// </summary>
+		public static void AddToTypeIndex(Dictionary<Type, ObjectBase[]> objectsByType, ObjectBase obj)
+		{
+			objectsByType.TryGetValue(obj.AttributeType, out var objects);
+			var result = (objects ?? EmptyArray<ObjectBase>.Empty).Where(o => o.ID != obj.ID).Append(obj).ToArray();
+			Array.Sort(result, sObjectBaseComparer);
+			objectsByType[obj.AttributeType] = result;
 		}
 	}
 }

@@ -73,6 +73,7 @@ namespace Carbon.Attributes
             if (store) {
                 mObjectsBySuid[result2.ID] = result2;
                 mObjectsByName[result2.Name] = result2;
+                AttributeDatabaseHelper.AddToTypeIndex(mObjectsByType, result2);
             }
             // References are resolved after the object is indexed, so a reference that points back
             // to the object itself can be found.
@@ -83,8 +84,9 @@ namespace Carbon.Attributes
                 asPostProcessed?.OnLoad(this);
             } catch (Exception e) {
                 Log.Error(Log.Channel.AttributeDatabase, "[VS] Exception while post processing {0}: {1}", result2, e);
-                // A failed OnLoad returns null, but an object that was already stored stays in
-                // both indexes.
+                // A stored object that failed OnLoad is unloaded, as a failed delta read is.
+                if (store)
+                    UnloadObject(result2);
                 return null;
             }
 
@@ -162,10 +164,12 @@ namespace Carbon.Attributes
         public void AddObject(ObjectBase obj, bool referencesAlreadyResolved = false)
         {
             // The first object added for an ID wins; later duplicates are rejected instead of
-            // overwriting it. Only the Suid index is updated here; the name and type indexes are
-            // not.
+            // overwriting it. A name already held keeps its object, as in BuildNameIndex.
             if (!mObjectsBySuid.ContainsKey(obj.ID)) {
                 mObjectsBySuid.Add(obj.ID, obj);
+                if (!mObjectsByName.ContainsKey(obj.Name))
+                    mObjectsByName.Add(obj.Name, obj);
+                AttributeDatabaseHelper.AddToTypeIndex(mObjectsByType, obj);
             } else {
                 Log.Error(this, Log.Channel.AttributeDatabase, "Object {0} has duplicate ID {1} with {2}!", obj.Name, obj.ID, mObjectsBySuid[obj.ID].Name);
                 return;
@@ -358,8 +362,9 @@ namespace Carbon.Attributes
 
                 mObjectsBySuid[obj.ID] = cloned;
                 mObjectsByName.Remove(obj.Name);
-                // Add throws if another object already holds the clone's name.
-                mObjectsByName.Add(cloned.Name, cloned);
+                // Another object that already holds the clone's name keeps it.
+                if (!mObjectsByName.ContainsKey(cloned.Name))
+                    mObjectsByName.Add(cloned.Name, cloned);
             }
 
             //remove from type index
@@ -367,6 +372,9 @@ namespace Carbon.Attributes
             ObjectBase[] objOfTypeArray;
             if (mObjectsByType.TryGetValue(type, out objOfTypeArray))
                 mObjectsByType[type] = objOfTypeArray.Where(x => x.ID != obj.ID).ToArray();
+            // the base version's clone takes its place
+            if (fromParent != null)
+                AttributeDatabaseHelper.AddToTypeIndex(mObjectsByType, mObjectsBySuid[obj.ID]);
         }
 
         #region private bits

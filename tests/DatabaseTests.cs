@@ -197,7 +197,7 @@ namespace Carbon.Attributes.Tests
             Assert.Equal(5, restored.Damage);
             Assert.NotSame(baseDatabase.GetObject(new Suid(11)), restored);
             Assert.Same(restored, delta.GetObject("BigGun"));
-            Assert.DoesNotContain(delta.GetAll<WeaponAttributes>(), o => o.ID == new Suid(11));
+            Assert.Contains(restored, delta.GetAll<WeaponAttributes>());
 
             delta.UnloadObject(delta.GetObject(new Suid(12)));
             Assert.Null(delta.GetObject(new Suid(12)));
@@ -206,6 +206,10 @@ namespace Carbon.Attributes.Tests
             var first = delta.GetObject(new Suid(10));
             Assert.Contains("duplicate ID", Records.CaptureLog(() => delta.AddObject(Weapon(10, "Other", 0))));
             Assert.Same(first, delta.GetObject(new Suid(10)));
+            var added = Weapon(14, "Added", 0);
+            delta.AddObject(added);
+            Assert.Same(added, delta.GetObject("Added"));
+            Assert.Contains(added, delta.GetAll<WeaponAttributes>());
         }
 
         [Fact]
@@ -217,11 +221,13 @@ namespace Carbon.Attributes.Tests
             Assert.Same(baseDatabase.GetObject(new Suid(10)), sleepy.Weapon.ReferenceObject);
             Assert.Null(baseDatabase.GetObject(new Suid(20)));
             Assert.Same(baseDatabase.LazyLoadObject(new Suid(21), true), baseDatabase.GetObject("Dozy"));
+            Assert.Equal(new ulong[] { 21 }, Ids(baseDatabase.GetAll<LazyAttributes>()));
 
             var delta = LoadDelta(baseDatabase, mDelta1);
             var fromDelta = (LazyAttributes)delta.LazyLoadObject(new Suid(20), true);
             Assert.True(fromDelta.Weapon.IsEmpty());
             Assert.Same(fromDelta, delta.GetObject(new Suid(20)));
+            Assert.Same(fromDelta, Assert.Single(delta.GetAll<LazyAttributes>(), o => o.ID == new Suid(20)));
             Assert.Equal("Dozy", delta.LazyLoadObject(new Suid(21), false).Name);
             Assert.Null(delta.LazyLoadObject(new Suid(999), true));
 
