@@ -28,9 +28,9 @@ namespace Carbon.Attributes
                 {
                     foreach (ZipArchiveEntry entry in archive.Entries)
                     {
-                        // This is a plain prefix test, so an entry such as AttributesOld also
-                        // passes here.
-                        if (!entry.FullName.StartsWith(kArchiveRootFolder))
+                        // The root folder's name and its separator, so an entry such as
+                        // AttributesOld/x.txt does not pass here.
+                        if (!entry.FullName.StartsWith(kArchiveRootFolder + "/"))
                         {
                             continue;
                         }

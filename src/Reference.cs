@@ -84,7 +84,8 @@ namespace Carbon.Attributes
 			return new Reference<T>()
 			{
 				mReferenceObject = referencedObject,
-				mReferenceID = referencedObject.ID
+				mReferenceID = referencedObject.ID,
+				mReferenceObjectType = referencedObject.GetType()
 			};
 		}
 
