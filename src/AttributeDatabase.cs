@@ -199,13 +199,12 @@ namespace Carbon.Attributes
 
 					if ( item.Contents == null )
 					{
-						// No preloaded contents: read the asset from Resources using the path
-						// minus its last section. First() throws on an empty result, and that ends
+						// No preloaded contents: read this file's own asset from Resources, by its
+						// path without the extension. A missing asset throws below, and that ends
 						// up as a load failure.
-						var contents = Resources.LoadAll(item.RelativePath
-							.GetAllButLastSection()
-							.ToString(),
-							typeof(TextAsset)).First() as TextAsset;
+						var contents = Resources.Load(System.IO.Path.ChangeExtension(item.RelativePath
+							.ToString(), null),
+							typeof(TextAsset)) as TextAsset;
 
 						item.Contents = new StreamReader(new MemoryStream(contents.bytes));
 					}
@@ -237,8 +236,8 @@ namespace Carbon.Attributes
 					if ( String.IsNullOrEmpty(loadedObject.Name) )
 					{
 						// Example: with a RelativePath of "Weapons/Sword/data.json", the Name
-						// becomes "Weapons".
-						loadedObject.Name = item.RelativePath.GetFirstSection().ToString();
+						// becomes "data".
+						loadedObject.Name = item.RelativePath.GetFileName();
 					}
 
 					loadedObject.mResources = new ReferenceFinder() { m = this, root = loadedObject };
@@ -311,6 +310,8 @@ namespace Carbon.Attributes
 			(
 				delegate
 				{
+					Exception duplicateError = null;
+
 					foreach ( var item in workerOutput.GetConsumingEnumerable() )
 					{
 						if ( item.LoadedAttribute == null || item.Directory == null )
@@ -320,20 +321,27 @@ namespace Carbon.Attributes
 
 						var id = item.LoadedAttribute.ID;
 
-						// A duplicate ID throws inside the consumer task. It surfaces from
+						// A duplicate ID is kept and the queue is drained, so that no worker stays
+						// blocked in Add; it is thrown once every item is taken, surfaces from
 						// consumingTask.Wait() as an AggregateException and aborts the whole load.
 						if ( mSuidToDirectory.ContainsKey(id) )
 						{
-							throw new Exception
+							duplicateError = duplicateError ?? new Exception
 							(
 								$"Attempted to add attribute {item.LoadedAttribute.Name} (id {id}) " +
 								$"multiple times to an attribute directory"
 							);
+							continue;
 						}
 
 						mSuidToDirectory.Add(id, item.Directory);
 
 						AddObject(item.LoadedAttribute, item.Directory, true);
+					}
+
+					if ( duplicateError != null )
+					{
+						throw duplicateError;
 					}
 				}
 			);
@@ -735,6 +743,8 @@ namespace Carbon.Attributes
 			}
 
 			mLoadedObjects.Clear();
+			// Without this a later LoadObjects takes every reloaded ID for a duplicate.
+			mSuidToDirectory.Clear();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

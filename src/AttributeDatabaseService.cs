@@ -14,12 +14,16 @@ namespace Carbon.Attributes
     public class AttributeDatabaseService : ISetUp, IAttributeDatabase, IUse<IDatabasePostProcessorProvider>
     {
         /// <summary>
-        /// Never assigned in this class, so the Activated handler depends on it being set before
-        /// that event fires.
+        /// Builds the inner database when the provider raises Activated.
         /// </summary>
         Func<IDatabasePostProcessorProvider, IAttributeDatabase> mFactory;
         IDatabasePostProcessorProvider mPostProcessorProvider;
         IAttributeDatabase mAttributeDB;
+
+        public AttributeDatabaseService(Func<IDatabasePostProcessorProvider, IAttributeDatabase> factory)
+        {
+            mFactory = factory;
+        }
         
         AttributeSerializer IAttributeDatabase.Serializer
         {

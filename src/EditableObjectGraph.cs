@@ -94,7 +94,10 @@ namespace Carbon.Attributes
 
 		class TraversalContext
 		{
-			HashSet<object> mVisitedValues = new HashSet<object>();
+			/// <summary>
+			/// By reference, so only the same instance counts as visited, not an equal value.
+			/// </summary>
+			HashSet<object> mVisitedValues = new HashSet<object>( Carbon.Core.Collections.ReferenceEqualityComparer.Default );
 			Stack<EditableObject> mObjectWrapperPool = new Stack<EditableObject>();
 			Stack<EditableMemberValue> mMemberValuePool = new Stack<EditableMemberValue>();
 			Stack<EditableCollection> mCollectionWrapperPool = new Stack<EditableCollection>();
@@ -113,8 +116,8 @@ namespace Carbon.Attributes
 				
 				var type = value.GetValue();
 
-				// if we've visited this value before, bail
-				if ( type != null && !mVisitedValues.Add( type ) )
+				// if we've visited this object before, bail; strings have nothing to walk into
+				if ( type != null && !( type is string ) && !mVisitedValues.Add( type ) )
 					return;
 
 				bool processBenders = operation( value, declType, default );

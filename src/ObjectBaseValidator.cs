@@ -103,7 +103,7 @@ namespace Carbon.Attributes
             // All numeric types are widened to double before the bounds are compared. Large 64-bit
             // and decimal values can lose precision, so a value near a bound may compare as equal
             // to it.
-            var value    = (double)Convert.ChangeType(propertyObj, typeof(double));
+            var value    = propertyObj is char c ? c : (double)Convert.ChangeType(propertyObj, typeof(double));
             // Without a ValueRangeAttribute any numeric value passes.
             var rangeInf = GetAttribute<ValueRangeAttribute>(propertyInfo);
 
