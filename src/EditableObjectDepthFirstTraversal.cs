@@ -315,7 +315,6 @@ namespace Carbon.Attributes
             {
                 mCurrentNodeContainedType = declaredType;
                 mCurrentNodeContainedValue = containedValue;
-                mResponseExcludeChildrenOfCurrentNode = false;
                 Node node = new Node(this, value, declaredType, containedValue);
                 preorderOpCtx = preorderOp.Invoke(node);
                 // A break in preorder skips children and the postorder hook for this node.
