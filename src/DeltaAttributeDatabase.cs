@@ -65,32 +65,32 @@ namespace Carbon.Attributes
             InitListPool();
             // This clone keeps runtime edits off the object that is shared with the base or delta
             // cache.
-            var result2 = CloneAttributeObject(result);
+            var clone = CloneAttributeObject(result);
             ClearListPool();
 
             // When store is false, the clone is returned without being indexed, so later lookups
             // will not find it.
             if (store) {
-                mObjectsBySuid[result2.ID] = result2;
-                mObjectsByName[result2.Name] = result2;
-                AttributeDatabaseHelper.AddToTypeIndex(mObjectsByType, result2);
+                mObjectsBySuid[clone.ID] = clone;
+                mObjectsByName[clone.Name] = clone;
+                AttributeDatabaseHelper.AddToTypeIndex(mObjectsByType, clone);
             }
             // References are resolved after the object is indexed, so a reference that points back
             // to the object itself can be found.
-            AttributeDatabaseUtility.ResolveReferencesForObject(this, result2, null);
+            AttributeDatabaseUtility.ResolveReferencesForObject(this, clone, null);
 
-            IPostProcessed asPostProcessed = result2 as IPostProcessed;
+            IPostProcessed asPostProcessed = clone as IPostProcessed;
             try {
                 asPostProcessed?.OnLoad(this);
             } catch (Exception e) {
-                Log.Error(Log.Channel.AttributeDatabase, "[VS] Exception while post processing {0}: {1}", result2, e);
+                Log.Error(Log.Channel.AttributeDatabase, "[VS] Exception while post processing {0}: {1}", clone, e);
                 // A stored object that failed OnLoad is unloaded, as a failed delta read is.
                 if (store)
-                    UnloadObject(result2);
+                    UnloadObject(clone);
                 return null;
             }
 
-            return result2;
+            return clone;
         }
 
         // Does not clone to allow returning as much as possible. Doing this clone is not free, expensive.
@@ -138,11 +138,11 @@ namespace Carbon.Attributes
                 // returned.
                 AddObject(item);
 
-                var postProcessType = item as IPostProcessed;
+                var asPostProcessed = item as IPostProcessed;
 
                 try
                 {
-                    postProcessType?.OnLoad(this);
+                    asPostProcessed?.OnLoad(this);
                 }
                 catch (Exception e) {
                     Log.Error(Log.Channel.AttributeDatabase, "[VS] Exception while post processing {0}: {1}", item, e);
@@ -491,8 +491,7 @@ namespace Carbon.Attributes
             object result = isValueType ? original : Activator.CreateInstance(objectType);
 
             IEnumerable<EditableMemberInfo> members = EditableMemberInfo.GetEditableMembers(objectType);
-            foreach (EditableMemberInfo member in members) {
-                var memberInfo = member;
+            foreach (EditableMemberInfo memberInfo in members) {
                 var memberType = memberInfo.DeclarationType;
 
                 // Copyable and custom literal values are assigned directly.
@@ -504,11 +503,11 @@ namespace Carbon.Attributes
                 }
 
                 if (kReferenceType.IsAssignableFrom(memberType)) {
-                    Reference owner = Reference.GetEmptyReference(memberType);
+                    Reference clonedReference = Reference.GetEmptyReference(memberType);
                     // Only the ID is copied into a new empty reference of the same type; the
                     // target is resolved again later.
-                    owner.ReferenceID = ((Reference)memberInfo.GetValue(original)).ReferenceID;
-                    memberInfo.SetValue(result, owner);
+                    clonedReference.ReferenceID = ((Reference)memberInfo.GetValue(original)).ReferenceID;
+                    memberInfo.SetValue(result, clonedReference);
                     continue;
                 }
 
@@ -553,22 +552,22 @@ namespace Carbon.Attributes
 
             // The starting capacity is at least 16. For example, 40 items gives a new list with
             // capacity 40, and a pooled list with capacity 16 grows to 40.
-            List<object> tmp = mListPool.Count > 0 ? mListPool.Pop() : new List<object>(Math.Max(16, length));
+            List<object> items = mListPool.Count > 0 ? mListPool.Pop() : new List<object>(Math.Max(16, length));
 
-            if(tmp.Capacity < length)
-                tmp.Capacity = length;
+            if(items.Capacity < length)
+                items.Capacity = length;
 
             // Copy items that reference count immutable until assignalling those elements to a replacement attribute container
             for (var i = 0; i < length; i++) {
                 var item = collection.GetItem(original, i);
-                tmp.Add(item);
+                items.Add(item);
             }
 
-            clone = collection.SetAllItems(clone, tmp);
+            clone = collection.SetAllItems(clone, items);
             // The list is cleared before being pushed back, so reused lists start empty and do not
             // keep references to old items.
-            tmp.Clear();
-            mListPool.Push(tmp);
+            items.Clear();
+            mListPool.Push(items);
 
             return clone;
         }
@@ -603,7 +602,7 @@ namespace Carbon.Attributes
 
         public IEnumerable<T> GetAllStableOrder<T>(bool includeInheritedTypes = false) where T : ObjectBase {
             foreach (var obj in GetAllStableOrder(ReflectionTypeHelpers.GetType<T>.kType, includeInheritedTypes)) {
-                yield return (T) (object) obj;
+                yield return (T) obj;
             }
         }
 
