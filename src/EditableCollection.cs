@@ -38,8 +38,7 @@ namespace Carbon.Attributes
 			// type.
 			Type itemType = paramType.GetGenericArguments()[0];
 			Type specializedShapeType = sListEditableCollectionInfoGenericType.MakeGenericType( itemType );
-			var specializedShape = (EditableCollectionInfo)Activator.CreateInstance( specializedShapeType );
-			return specializedShape;
+			return (EditableCollectionInfo)Activator.CreateInstance( specializedShapeType );
 		};
 		static readonly EditableListCollectionInfo sListEditableCollectionInfo = new EditableListCollectionInfo();
 
@@ -147,19 +146,15 @@ namespace Carbon.Attributes
 		{
 			mPathParent = pathParent;
 			
-			object hostValue = mPathParent.GetValue();
-			mParentValueCache = hostValue;
+			mParentValueCache = mPathParent.GetValue();
 			
-			var hostType = mPathParent.DeclarationType;
-			CollectionInfo = EditableCollectionInfo.GetEditableCollection( hostType );
+			CollectionInfo = EditableCollectionInfo.GetEditableCollection( mPathParent.DeclarationType );
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int GetCount()
 		{
-			object hostValue = m_Value;
-			int itemCount = CollectionInfo.GetCount( hostValue );
-			return itemCount;
+			return CollectionInfo.GetCount( m_Value );
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]

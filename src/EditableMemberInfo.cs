@@ -26,12 +26,12 @@ namespace Carbon.Attributes
 		/// Sorting by metadata token keeps members in declaration order, which makes each Index
 		/// stable across calls.
 		/// </summary>
-		static readonly Comparison<MemberInfo> sMemberInfoNameComparison = ( a, b ) => a.MetadataToken - b.MetadataToken;
+		static readonly Comparison<MemberInfo> sMemberInfoTokenComparison = ( a, b ) => a.MetadataToken - b.MetadataToken;
 		
 		static readonly Func<Type, EditableMemberInfo[]> sGetEditableMembersFunc = parentType =>
 		{
 			var members = parentType.FindMembers( MemberTypes.Field, BindingFlags.Instance|BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.NonPublic, sEditableMembersFilter, null );
-			Array.Sort( members, sMemberInfoNameComparison );
+			Array.Sort( members, sMemberInfoTokenComparison );
 			var editableMembers = new EditableMemberInfo[members.Length];
 			for ( int i = 0; i < members.Length; ++i )
 			{

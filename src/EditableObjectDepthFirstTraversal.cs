@@ -387,8 +387,8 @@ namespace Carbon.Attributes
             EditableCollectionInfo containedCollectionInfo = EditableCollectionInfo.GetEditableCollection(containedType);
             if (containedCollectionInfo != null)
             {
-                EditableCollection editableType = AcquireCollectionWrapper(value, containedCollectionInfo);
-                EditableCollectionItemValue itemValue = AcquireItemValue(editableType);
+                EditableCollection editableCollection = AcquireCollectionWrapper(value, containedCollectionInfo);
+                EditableCollectionItemValue itemValue = AcquireItemValue(editableCollection);
 
                 // The count is re-read each iteration, so a hook that changes the collection
                 // changes the loop bound.
@@ -406,7 +406,7 @@ namespace Carbon.Attributes
                 }
 
                 ReleaseItemValue(itemValue);
-                ReleaseCollectionWrapper(editableType);
+                ReleaseCollectionWrapper(editableCollection);
 
                 return;
             }
@@ -415,8 +415,8 @@ namespace Carbon.Attributes
             IReadOnlyList<EditableMemberInfo> editableMemberInfos = EditableMemberInfo.GetEditableMembers(containedType);
             if (editableMemberInfos != null && editableMemberInfos.Count > 0)
             {
-                EditableObject editableMembers = AcquireObjectWrapper(value, editableMemberInfos);
-                EditableMemberValue memberValue = AcquireMemberValue(editableMembers);
+                EditableObject editableObject = AcquireObjectWrapper(value, editableMemberInfos);
+                EditableMemberValue memberValue = AcquireMemberValue(editableObject);
 
                 foreach (EditableMemberInfo editableMember in editableMemberInfos)
                 {
@@ -430,7 +430,7 @@ namespace Carbon.Attributes
                 }
 
                 ReleaseMemberValue(memberValue);
-                ReleaseObjectWrapper(editableMembers);
+                ReleaseObjectWrapper(editableObject);
             }
         }
 
@@ -455,10 +455,10 @@ namespace Carbon.Attributes
             return wrapper;
         }
 
-        private void ReleaseReferenceWrapper(EditableReferenceValue itemValue)
+        private void ReleaseReferenceWrapper(EditableReferenceValue referenceWrapper)
         {
-            itemValue.Reset();
-            mReferenceWrapperPool.Push(itemValue);
+            referenceWrapper.Reset();
+            mReferenceWrapperPool.Push(referenceWrapper);
         }
 
         /// <summary>
