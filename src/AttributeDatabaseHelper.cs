@@ -45,13 +45,12 @@ namespace Carbon.Attributes
 			{
 				// Second pass: Populate the arrays
 				var objectType = o.AttributeType;
-				var types = objectsByType[objectType];
-				var typesLength = types.Length;
+				var objectsOfType = objectsByType[objectType];
                 // Post-decrement fills each array front to back: with 3 records of a type, counts
                 // 3, 2, 1 give slots 0, 1, 2.
                 var scratchpadCount = sTypeCountScratchpad[objectType]--;
-				var typeIndex = typesLength - scratchpadCount;
-				types[typeIndex] = o;
+				var typeIndex = objectsOfType.Length - scratchpadCount;
+				objectsOfType[typeIndex] = o;
 			}
 
 			// Third pass: sort

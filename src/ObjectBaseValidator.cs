@@ -175,9 +175,9 @@ namespace Carbon.Attributes
         private static bool ValidateReferenceProperty(ObjectBase rootObj, PropertyInfo propertyInfo, object propertyObj, StringBuilder message)
         {
             var reference = (Reference)propertyObj;
-            var requiredReferene = GetAttribute<EditorRequiredReferenceAttribute>(propertyInfo) != null;
+            var requiredReference = GetAttribute<EditorRequiredReferenceAttribute>(propertyInfo) != null;
 
-            if (!ValidateReference(reference, propertyInfo.Name, requiredReferene, out var refMessage))
+            if (!ValidateReference(reference, propertyInfo.Name, requiredReference, out var refMessage))
             {
                 message.Append(refMessage);
                 return false;

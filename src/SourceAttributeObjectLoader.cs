@@ -75,8 +75,7 @@ namespace Carbon.Attributes
             }
             // A mapped file deleted since listing yields null Contents while RelativePath is still
             // set.
-            var ret = new AttributeFile { Contents = Carbon.Core.IO.File.Exists(filePath) ? Carbon.Core.IO.File.OpenText(filePath) : null, RelativePath = AttributePathUtility.FromSourcePath<Carbon.Core.HostPathSystem>(Path.Raw(filePath), RootPath) };
-            return ret;
+            return new AttributeFile { Contents = Carbon.Core.IO.File.Exists(filePath) ? Carbon.Core.IO.File.OpenText(filePath) : null, RelativePath = AttributePathUtility.FromSourcePath<Carbon.Core.HostPathSystem>(Path.Raw(filePath), RootPath) };
         }
 
         public override string GetBinaryFilePath()

@@ -148,12 +148,12 @@ namespace Carbon.Attributes
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static Suid Parse(string s)
         {
-            int index1 = s.IndexOf('(');
-            int index2 = s.IndexOf(')');
-            if (index1 != -1 && index2 != -1 && index1 < index2)
+            int openIndex = s.IndexOf('(');
+            int closeIndex = s.IndexOf(')');
+            if (openIndex != -1 && closeIndex != -1 && openIndex < closeIndex)
             {
-                string str = s.Substring(index1 + 1, index2 - index1 - 1);
-                return new Suid(Convert.ToUInt64(str));
+                string number = s.Substring(openIndex + 1, closeIndex - openIndex - 1);
+                return new Suid(Convert.ToUInt64(number));
             }
             throw new Exception("Expected Suid string format is \"SUID(number)\"");
         }
