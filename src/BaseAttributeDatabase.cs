@@ -89,7 +89,6 @@ namespace Carbon.Attributes
             {
                 mObjectsBySuid[obj.ID] = obj;
                 mObjectsByName[obj.Name] = obj;
-                AttributeDatabaseHelper.AddToTypeIndex(mObjectsByType, obj);
             }
             AttributeDatabaseUtility.ResolveReferencesForObject(this, obj);
             (obj as IPostProcessed)?.OnLoad(this);

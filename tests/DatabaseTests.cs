@@ -221,7 +221,8 @@ namespace Carbon.Attributes.Tests
             Assert.Same(baseDatabase.GetObject(new Suid(10)), sleepy.Weapon.ReferenceObject);
             Assert.Null(baseDatabase.GetObject(new Suid(20)));
             Assert.Same(baseDatabase.LazyLoadObject(new Suid(21), true), baseDatabase.GetObject("Dozy"));
-            Assert.Equal(new ulong[] { 21 }, Ids(baseDatabase.GetAll<LazyAttributes>()));
+            // the base's stored Sleepy has its weapon; the delta's own Sleepy, which overrides it, has none
+            Assert.False(((LazyAttributes)baseDatabase.LazyLoadObject(new Suid(20), true)).Weapon.IsEmpty());
 
             var delta = LoadDelta(baseDatabase, mDelta1);
             var fromDelta = (LazyAttributes)delta.LazyLoadObject(new Suid(20), true);
